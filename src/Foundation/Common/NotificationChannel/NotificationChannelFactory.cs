@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Net;
 using Foundation.Common.NotificationChannel.Extensions;
 using NLog;
+using MessageNotificationChannel = Foundation.Common.NotificationChannel.Messaging.NotificationMessageObservable;
 
 namespace Foundation.Common.NotificationChannel
 {

@@ -12,8 +12,6 @@ using System.Threading.Tasks;
 using Foundation.Common.Async;
 using Foundation.Common.Diagnostics;
 using Foundation.Common.Networking;
-using Foundation.Common.Reactive;
-using Foundation.Common.Threading;
 using JetBrains.Annotations;
 using NLog;
 
@@ -247,7 +245,7 @@ namespace Foundation.Common.NotificationChannel
             finally
             {
                 // Runs even if teardown throws, so the factory always releases this instance.
-                NotificationChannelFactory.Release(this);
+                NotificationChannelFactory.Return(this);
                 mLock.ExitWriteLock();
             }
             // The flag is set after the write lock is released and just before the lock itself is

@@ -12,7 +12,7 @@ namespace Foundation.Common.NotificationChannel.Messaging
     internal sealed class NotificationMessageObservable : ObservableBase<JObject>, IDisposable
     {
         private static readonly NLog.ILogger Logger;
-        private NotificationCallback<byte[]> _incomingMessageSource;
+        private AnonymousObservers.AnonymousObserver<byte[]> _incomingMessageSource;
         private bool _disposed;
         private readonly INotificationTcpChannel _underlyingChannel;
         public NotificationMessageObservable(INotificationTcpChannel e)
@@ -57,7 +57,7 @@ namespace Foundation.Common.NotificationChannel.Messaging
             if (!o.TryGetValue("it", out var _))
             {
                 Logger.Error(CultureInfo.InvariantCulture,
-                    "An incoming message does not contain the required 'in' member.");
+                    "An incoming message does not contain the required 'it' member.");
                 return;
             }
             OnMessageReceived(o);
@@ -80,7 +80,7 @@ namespace Foundation.Common.NotificationChannel.Messaging
             var incomingMessageSource = Interlocked.Exchange(ref _incomingMessageSource,
                 null);
             incomingMessageSource?.Dispose();
-            Foundation.Common.NotificationChannel.NotificationChannelFactory.Release(this);
+            Foundation.Common.NotificationChannel.NotificationChannelFactory.Return(this);
         }
 
         public override IDisposable Subscribe(IObserver<JObject> observer)
@@ -88,7 +88,7 @@ namespace Foundation.Common.NotificationChannel.Messaging
             ThrowIfDisposed();
             if (Interlocked.CompareExchange(ref _incomingMessageSource, null, null) == null)
             {
-                var newObserverSource = new NotificationCallback<byte[]>(
+                var newObserverSource = new AnonymousObservers.AnonymousObserver<byte[]>(
                     UnderlyingChannel, OnIncomingMessage,
                     OnError, OnCompleted);
                 var observerSource = Interlocked.CompareExchange(
