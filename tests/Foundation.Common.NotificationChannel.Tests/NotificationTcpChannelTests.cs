@@ -65,10 +65,16 @@ namespace Foundation.Common.NotificationChannel.Tests
             var large = new byte[200_000];
             new Random(7).NextBytes(large);
             await client.GetStream().WriteAsync(Frame(small).Concat(Frame(large)).ToArray());
+            // A header that arrives in two pieces.
+            var split = Frame(Encoding.UTF8.GetBytes("split"));
+            await client.GetStream().WriteAsync(split.AsMemory(0, 2));
+            await Task.Delay(200);
+            await client.GetStream().WriteAsync(split.AsMemory(2));
 
-            var received = new[] { observer.Next(), observer.Next() };
+            var received = new[] { observer.Next(), observer.Next(), observer.Next() };
             Assert.Contains(received, body => body.SequenceEqual(small));
             Assert.Contains(received, body => body.SequenceEqual(large));
+            Assert.Contains(received, body => body.SequenceEqual(split.Skip(4)));
         }
 
         [Fact]
@@ -123,6 +129,28 @@ namespace Foundation.Common.NotificationChannel.Tests
             await client.GetStream().WriteAsync(Frame(Encoding.UTF8.GetBytes("again")));
 
             Assert.Equal("again", Encoding.UTF8.GetString(observer.Next()));
+        }
+
+        [Fact]
+        public async Task Channel_connects_once_the_server_is_up_when_it_was_down_at_start()
+        {
+            var endPoint = EndPoint;
+            Listener.Stop();
+            using var channel = NotificationChannelFactory.GetOrCreate(endPoint, TimeSpan.FromMinutes(1));
+            channel.StartReceiving();
+
+            // Down for longer than the first cycle's five attempts (5 s to 25 s after the start).
+            await Task.Delay(TimeSpan.FromSeconds(28));
+            var restarted = new TcpListener(endPoint);
+            restarted.Start();
+            try
+            {
+                using var client = await restarted.AcceptTcpClientAsync(new CancellationTokenSource(Wait).Token);
+            }
+            finally
+            {
+                restarted.Stop();
+            }
         }
 
         [Fact]

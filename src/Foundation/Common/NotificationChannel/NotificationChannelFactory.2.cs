@@ -44,7 +44,7 @@ namespace Foundation.Common.NotificationChannel
             // TCP channel and message type.
             return Channels.GetOrAdd(notificationChannel, e =>
             {
-                Logger.Trace(CultureInfo.InvariantCulture, "Creating {0} for channel {1}", nameof(NotificationChannel<TMessage>), nameof(notificationChannel));
+                Logger.Trace(CultureInfo.InvariantCulture, "Creating {0} for channel {1}", nameof(NotificationChannel<TMessage>), e.EndPoint);
                 return new Lazy<NotificationChannel<TMessage>>(() => new NotificationChannel<TMessage>(e));
             }).Value;
         }

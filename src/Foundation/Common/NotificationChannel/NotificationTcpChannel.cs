@@ -234,6 +234,8 @@ namespace Foundation.Common.NotificationChannel
             mLock.EnterWriteLock();
             try
             {
+                // A receive loop woken by the socket's disposal then starts no new cycle.
+                mIsReceivingStarted = false;
                 ClearTask(ref mReceiveMessageBackgroundTask);
                 mKeepAliveTimerCallback.Dispose();
                 mSocketToListen?.Dispose();
@@ -662,8 +664,8 @@ namespace Foundation.Common.NotificationChannel
                     return TaskServices.CompletedTask;
                 }
             }
-            // After a failed connect no restart is scheduled here. The error is logged and this
-            // cycle ends.
+            // After a failed connect the error is logged and, unless the socket was cancelled, a
+            // new cycle is started.
             if (antecedent.IsFaulted)
             {
                 var exceptions = antecedent.Exception?.Flatten();
@@ -686,6 +688,10 @@ namespace Foundation.Common.NotificationChannel
                     }
                     mLogger.Error(exceptions, CultureInfo.InvariantCulture, "{0}", "HandleConnectResult");
                 }
+            }
+            if (!cancellationToken.IsCancellationRequested)
+            {
+                RestartReceiving();
             }
             return TaskServices.CompletedTask;
         }
@@ -759,7 +765,15 @@ namespace Foundation.Common.NotificationChannel
                         mEndPoint
                     );
 
-                await Foundation.Common.Networking.SocketExtensions.ConnectAsync(socket, mEndPoint);
+                try
+                {
+                    await Foundation.Common.Networking.SocketExtensions.ConnectAsync(socket, mEndPoint);
+                }
+                catch (SocketException exception) when (!cancellationToken.IsCancellationRequested)
+                {
+                    // Stored like a failed Reconnect, so the attempts below still run.
+                    Interlocked.Exchange(ref mLastConnectException, exception);
+                }
 
                 // The counter is incremented before each extra attempt and the loop runs while the
                 // new value is below 5. That allows one initial connect plus up to four Reconnect
@@ -879,18 +893,26 @@ namespace Foundation.Common.NotificationChannel
                 var headerContent = new byte[4];
                 mLogger.Trace(CultureInfo.InvariantCulture, "Reading header from socket...");
 
-                var receives = await Foundation.Common.Networking.SocketExtensions.ReceiveAsync
-                    (
-                        socket,
-                        headerContent, 
-                        0, 
-                        headerContent.Length
-                    );
+                // A header that arrives in pieces is read on until its 4 bytes are in, or until a
+                // read returns 0 bytes.
+                var receives = 0;
+                var headerReceived = -1;
+                while ((headerReceived != 0) && (receives < headerContent.Length))
+                {
+                    headerReceived = await Foundation.Common.Networking.SocketExtensions.ReceiveAsync
+                        (
+                            socket,
+                            headerContent, 
+                            receives, 
+                            headerContent.Length - receives
+                        );
+                    receives += headerReceived;
+                }
 
                 cancellationToken.ThrowIfCancellationRequested();
 
-                // A header read that returns fewer than 4 bytes is treated as a disconnect. It is
-                // not retried for the remaining bytes.
+                // A peer that closes before the whole header has arrived is treated as a
+                // disconnect.
                 if ((receives == 0) || (receives < headerContent.Length))
                 {
                     mLogger.Warn
