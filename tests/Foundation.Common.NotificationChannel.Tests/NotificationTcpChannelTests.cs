@@ -141,16 +141,9 @@ namespace Foundation.Common.NotificationChannel.Tests
 
             // Down for longer than the first cycle's five attempts (5 s to 25 s after the start).
             await Task.Delay(TimeSpan.FromSeconds(28));
-            var restarted = new TcpListener(endPoint);
+            using var restarted = new TcpListener(endPoint);
             restarted.Start();
-            try
-            {
-                using var client = await restarted.AcceptTcpClientAsync(new CancellationTokenSource(Wait).Token);
-            }
-            finally
-            {
-                restarted.Stop();
-            }
+            using var client = await restarted.AcceptTcpClientAsync(new CancellationTokenSource(Wait).Token);
         }
 
         [Fact]

@@ -664,8 +664,8 @@ namespace Foundation.Common.NotificationChannel
                     return TaskServices.CompletedTask;
                 }
             }
-            // After a failed connect the error is logged and, unless the socket was cancelled, a
-            // new cycle is started.
+            // A failed connect's error is logged. A cycle that ends without a connection then
+            // starts a new one, unless its socket was cancelled.
             if (antecedent.IsFaulted)
             {
                 var exceptions = antecedent.Exception?.Flatten();
