@@ -253,7 +253,15 @@ namespace Foundation.Common.NotificationChannel
             // The flag is set after the write lock is released and just before the lock itself is
             // disposed.
             mIsDisposed = true;
-            mLock.Dispose();
+            try
+            {
+                mLock.Dispose();
+            }
+            catch (SynchronizationLockException)
+            {
+                // A receive loop woken by the link's end at this moment still waits for the lock.
+                // The lock then stays usable, and the loop finds the channel disposed.
+            }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
