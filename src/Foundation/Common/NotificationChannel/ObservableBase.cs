@@ -4,6 +4,7 @@ using System.Globalization;
 using NLog;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using Foundation.Common.NotificationChannel.Extensions;
 
 namespace Foundation.Common.NotificationChannel
 {
@@ -36,8 +37,8 @@ namespace Foundation.Common.NotificationChannel
             [MethodImpl(MethodImplOptions.NoInlining)]
             public Subscription(IObserver<TMessage> observer, Action<IObserver<TMessage>> onUnsubscribe)
             {
-                subscribedObserver = observer.CodeContractsStyle(OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(1568));
-                unsubscribeAction = onUnsubscribe.CodeContractsStyle(OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(3746));
+                subscribedObserver = observer.ThrowIfNull(OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(1568));
+                unsubscribeAction = onUnsubscribe.ThrowIfNull(OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(3746));
             }
 
             [MethodImpl(MethodImplOptions.NoInlining)]
@@ -59,7 +60,7 @@ namespace Foundation.Common.NotificationChannel
         [MethodImpl(MethodImplOptions.NoInlining)] 
         public virtual IDisposable Subscribe(IObserver<TMessage> observer)
         {
-            observer.CodeContractsStyle(OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(1568));
+            observer.ThrowIfNull(OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(1568));
 
             Logger.Trace((IFormatProvider)CultureInfo.InvariantCulture, OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(2126), OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(2146), typeof(TMessage).Name);
 
@@ -71,7 +72,7 @@ namespace Foundation.Common.NotificationChannel
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected virtual void Unsubscribe(IObserver<TMessage> observer)
         {
-            observer.CodeContractsStyle(OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(1568));
+            observer.ThrowIfNull(OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(1568));
 
             Logger.Trace((IFormatProvider)CultureInfo.InvariantCulture, OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(2126), OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(2168), typeof(TMessage).Name);
 
@@ -111,7 +112,7 @@ namespace Foundation.Common.NotificationChannel
         [MethodImpl(MethodImplOptions.NoInlining)] 
         protected virtual void NotifyObserver(IObserver<TMessage> observer, TMessage message)
         {
-            observer.CodeContractsStyle(OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(1568));
+            observer.ThrowIfNull(OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(1568));
             
             try
             {
