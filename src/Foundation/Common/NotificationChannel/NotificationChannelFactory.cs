@@ -4,7 +4,7 @@ using System.Globalization;
 using System.Net;
 using Foundation.Common.NotificationChannel.Extensions;
 using NLog;
-using MessageNotificationChannel = Foundation.Common.NotificationChannel.Messaging.NotificationMessageObservable;
+using Foundation.Common.NotificationChannel.Messaging;
 
 namespace Foundation.Common.NotificationChannel
 {
@@ -16,7 +16,7 @@ namespace Foundation.Common.NotificationChannel
         #region Constantes Statis
         private static readonly ILogger Logger;
         private static readonly ConcurrentDictionary<IPEndPoint, Lazy<NotificationTcpChannel>> TcpNotificationChannels;
-        private static readonly ConcurrentDictionary<INotificationTcpChannel, Lazy<MessageNotificationChannel>> MessageNotificationChannels;
+        private static readonly ConcurrentDictionary<INotificationTcpChannel, Lazy<NotificationMessageObservable>> MessageNotificationChannels;
         #endregion Constantes Statis
 
         #region Constructores Statics
@@ -24,7 +24,7 @@ namespace Foundation.Common.NotificationChannel
         {
             Logger = LogManager.GetCurrentClassLogger();
             TcpNotificationChannels = new ConcurrentDictionary<IPEndPoint, Lazy<NotificationTcpChannel>>();
-            MessageNotificationChannels = new ConcurrentDictionary<INotificationTcpChannel, Lazy<MessageNotificationChannel>>();
+            MessageNotificationChannels = new ConcurrentDictionary<INotificationTcpChannel, Lazy<NotificationMessageObservable>>();
         }
         #endregion Constructores Statics
 
@@ -52,17 +52,17 @@ namespace Foundation.Common.NotificationChannel
         }
 
         /// <summary>
-        /// Each TCP channel gets at most one MessageNotificationChannel. Lazy guards construction
+        /// Each TCP channel gets at most one NotificationMessageObservable. Lazy guards construction
         /// the same way as the endpoint overload.
         /// </summary>
-        internal static MessageNotificationChannel GetOrCreate(INotificationTcpChannel e)
+        internal static NotificationMessageObservable GetOrCreate(INotificationTcpChannel e)
         {
             e.ThrowIfNull(nameof(e));
 
             return MessageNotificationChannels.GetOrAdd(e, x =>
             {
                 Logger.Trace(CultureInfo.InvariantCulture, "Creating {0} for channel {1}", nameof(NotificationChannel<MessageBase>), x.EndPoint);
-                return new Lazy<MessageNotificationChannel>(() => new MessageNotificationChannel(x));
+                return new Lazy<NotificationMessageObservable>(() => new NotificationMessageObservable(x));
             }).Value;
         }
 
@@ -78,7 +78,7 @@ namespace Foundation.Common.NotificationChannel
             TcpNotificationChannels.TryRemove(e.EndPoint, out _);
         }
 
-        internal static void Return(MessageNotificationChannel e)
+        internal static void Return(NotificationMessageObservable e)
         {
             e.ThrowIfNull(nameof(e));
             // The lookup is keyed by the underlying TCP channel, so this must be the same instance
