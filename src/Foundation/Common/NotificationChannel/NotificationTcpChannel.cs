@@ -57,7 +57,7 @@ namespace Foundation.Common.NotificationChannel
         /// Send keep alive message
         /// </summary>
         [NotNull]
-        private readonly Timer mKeepAliveTimerCallback;
+        private readonly Timer mKeepAliveTimer;
 
         [NotNull]
         private readonly ReaderWriterLockSlim mLock;
@@ -93,7 +93,7 @@ namespace Foundation.Common.NotificationChannel
             mReceiveMessageBackgroundTask = TaskServices.CompletedTask;
             // A Timer built with only a callback does not start. HandleConnectResult arms it once
             // a connection is up, and StopReceiving disarms it.
-            mKeepAliveTimerCallback = new Timer(KeepAliveCallback);
+            mKeepAliveTimer = new Timer(KeepAliveCallback);
             // Observer callbacks run on the concurrent side of a pair built on the scheduler that
             // is current at construction. Two messages can therefore reach observers at the same
             // time or in a different order from the order they were received.
@@ -201,7 +201,7 @@ namespace Foundation.Common.NotificationChannel
                     // This only swaps the field for the completed marker. The running loop is
                     // stopped by disposing the socket below, which cancels its token.
                     ClearTask(ref mReceiveMessageBackgroundTask);
-                    mKeepAliveTimerCallback.Change(Timeout.Infinite, Timeout.Infinite);
+                    mKeepAliveTimer.Change(Timeout.Infinite, Timeout.Infinite);
                     // Disposing the CancellableSocket cancels its token before it closes the
                     // socket. Pending connects and receives then fail while
                     // IsCancellationRequested is true, and the handlers treat those failures as
@@ -237,7 +237,7 @@ namespace Foundation.Common.NotificationChannel
                 // A receive loop woken by the socket's disposal then starts no new cycle.
                 mIsReceivingStarted = false;
                 ClearTask(ref mReceiveMessageBackgroundTask);
-                mKeepAliveTimerCallback.Dispose();
+                mKeepAliveTimer.Dispose();
                 mSocketToListen?.Dispose();
             }
             catch (Exception exception)
@@ -392,8 +392,8 @@ namespace Foundation.Common.NotificationChannel
 
             // BitConverter reads the bytes in host order. The cast to int followed by
             // NetworkToHostOrder turns the network order into a host integer.
-            var address = BitConverter.ToUInt32(headerContent, 0);
-            var result = IPAddress.NetworkToHostOrder((int) address);
+            var networkOrderLength = BitConverter.ToUInt32(headerContent, 0);
+            var result = IPAddress.NetworkToHostOrder((int) networkOrderLength);
             return result;
         }
 
@@ -420,7 +420,7 @@ namespace Foundation.Common.NotificationChannel
             var period = e.Value;
             // Sets both the first delay and the period to the new value, so the next keep-alive
             // waits one full period.
-            mKeepAliveTimerCallback.Change(period, period);
+            mKeepAliveTimer.Change(period, period);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -440,7 +440,7 @@ namespace Foundation.Common.NotificationChannel
             try
             {
                 var cancellationToken = socketToListen.Cancellation.Token;
-                var connecetedCode = socketToListen.Socket.SendAsync
+                var sendTask = socketToListen.Socket.SendAsync
                     (
                         KeepAliveMessageContent,
                         0,
@@ -449,7 +449,7 @@ namespace Foundation.Common.NotificationChannel
                 // Both continuations are tied to the token of the socket that was read above. Once
                 // that socket is replaced or disposed, its pending continuations are cancelled
                 // instead of restarting a newer connection.
-                connecetedCode.ContinueWith
+                sendTask.ContinueWith
                 (
                     HandleKeepAliveMessageSent,
                     cancellationToken,
@@ -459,7 +459,7 @@ namespace Foundation.Common.NotificationChannel
 
                 // Runs only when the send faults. Shutdown-related exceptions are logged at trace
                 // level. After that, RestartReceiving runs whatever the cause.
-                connecetedCode.ContinueWith
+                sendTask.ContinueWith
                     (
                         t =>
                         {
@@ -651,7 +651,7 @@ namespace Foundation.Common.NotificationChannel
             if ((antecedent.Status == TaskStatus.RanToCompletion) && socket.Connected 
                 && !cancellationToken.IsCancellationRequested)
             {
-                mKeepAliveTimerCallback.Change(mKeepAliveTimeout, mKeepAliveTimeout);
+                mKeepAliveTimer.Change(mKeepAliveTimeout, mKeepAliveTimeout);
                 try
                 {
                     // LongRunning gives the receive loop its own thread instead of a pool thread.
@@ -1003,7 +1003,7 @@ namespace Foundation.Common.NotificationChannel
                         mLogger.Warn
                             (
                                 CultureInfo.InvariantCulture,
-                                "Body content cannot be read from the socket, socket is disconlineNo."
+                                "Body content cannot be read from the socket, socket is disconnected."
                             );
                         return SynchronizationMessageContent;
                     }
