@@ -27,7 +27,7 @@ namespace AnonymousObservers
             onCompletedAction = onCompleted.ThrowIfNull(OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(2284));
             // Subscribing comes last so all callbacks are assigned before the source can call back
             // into this instance.
-            sourceSubscription = source.Subscribe((IObserver<T>)this);
+            sourceSubscription = source.Subscribe(this);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnNext(T value)

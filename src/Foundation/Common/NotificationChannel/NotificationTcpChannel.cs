@@ -393,8 +393,7 @@ namespace Foundation.Common.NotificationChannel
             // BitConverter reads the bytes in host order. The cast to int followed by
             // NetworkToHostOrder turns the network order into a host integer.
             var networkOrderLength = BitConverter.ToUInt32(headerContent, 0);
-            var result = IPAddress.NetworkToHostOrder((int) networkOrderLength);
-            return result;
+            return IPAddress.NetworkToHostOrder((int) networkOrderLength);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -972,7 +971,7 @@ namespace Foundation.Common.NotificationChannel
 
                     if (offset == bodyContent.Length)
                     {
-                        var grown = new byte[(int) Math.Min((long) expectedToReceive, 2L * bodyContent.Length)];
+                        var grown = new byte[(int) Math.Min(expectedToReceive, 2L * bodyContent.Length)];
                         Buffer.BlockCopy(bodyContent, 0, grown, 0, offset);
                         bodyContent = grown;
                     }
@@ -985,13 +984,12 @@ namespace Foundation.Common.NotificationChannel
                             bodyContent.Length - offset
                         );
 
-                    var received = receives;
-                    offset += received;
+                    offset += receives;
                     mLogger.Info
                         (
                             CultureInfo.InvariantCulture,
                             "Read body bytes: {0}; offset = {1}; expectedBytes = {2}",
-                            received,
+                            receives,
                             offset,
                             expectedToReceive
                         );
